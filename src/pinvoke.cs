@@ -24,3 +24,9 @@ public struct PUBKEYBLOBHEADERS
     public uint bitlen;
     public uint pubexp;
 }
+
+public class Win32
+{
+    [DllImport("crypt32.dll", SetLastError = true)]
+    public static extern bool CryptDecodeObject(uint dwCertEncodingType, uint lpszStructType, byte[] pbEncoded, uint cbEncoded, uint dwFlags, [In, Out] byte[] pvStructInfo, ref uint pcbStructInfo);
+}

@@ -192,13 +192,27 @@ namespace SelreLia
                     errorMessage = "Error in getting certificate from windows certificate store";
                     return false;
                 }
-                return false;
+                return VerifyOCSPWithIssuer(OCSPURL, cert1.CertificateBinary, ref errorMessage, ref CertStatus, ref RevocationReason, ref RevocationTime);
             }
             catch (Exception e)
             {
                 errorMessage = e.ToString();
                 return false;
             }
+        }
+
+        // OCSP status of a certificate, its issuer taken from the chain as in VerifyChain
+        private bool VerifyOCSPWithIssuer(string OCSPURL, byte[] certificateData, ref string errorMessage, ref int CertStatus, ref string RevocationReason, ref string RevocationTime)
+        {
+            X509Certificate2 x509Certificate2 = new X509Certificate2(certificateData);
+            X509Chain ch = new X509Chain();
+            ch.Build(x509Certificate2);
+            if (ch.ChainElements.Count < 2)
+            {
+                errorMessage = "Kein Ausstellerzertifikat für die OCSP Prüfung gefunden";
+                return false;
+            }
+            return VerifyOCSPEx(OCSPURL, LoadBouncyFromX509Certificate(x509Certificate2), LoadBouncyFromX509Certificate(ch.ChainElements[1].Certificate), ref errorMessage, ref CertStatus, ref RevocationReason, ref RevocationTime);
         }
 
         private bool VerifyOCSPEx(string OCSPURL, Org.BouncyCastle.X509.X509Certificate cert, Org.BouncyCastle.X509.X509Certificate issuer, ref string errorMessage, ref int CertStatus, ref string RevocationReason, ref string RevocationTime)
@@ -228,6 +242,7 @@ namespace SelreLia
                         return false;
                     }
                     OcspResp ocspResponse = new OcspResp(response.GetResponseStream());
+                    response.Close();
                     int status = ocspResponse.Status;
                     if (status != OcspRespStatus.Successful)
                     {
@@ -299,7 +314,7 @@ namespace SelreLia
                     }
 
                     object certificateStatus = matchingResponse.GetCertStatus();
-                    if (certificateStatus == CertificateStatus.Good)
+                    if (certificateStatus == Org.BouncyCastle.Ocsp.CertificateStatus.Good)
                     {
                         CertStatus = 0;
                         return true;
@@ -690,7 +705,7 @@ namespace SelreLia
                 TElX509Certificate oCertificate = new TElX509Certificate();
                 byte[] bBytes = SBUtils.__Global.BytesOfString(strCertificateAsString);
                 oCertificate.LoadFromBuffer(bBytes);
-                return false;
+                return VerifyOCSPWithIssuer(OCSPURL, oCertificate.CertificateBinary, ref errorMessage, ref CertStatus, ref RevocationReason, ref RevocationTime);
             }
             catch (Exception e)
             {

@@ -634,7 +634,7 @@ namespace SelreLia
 				string signingTimeString = sign.getProperty("&&SIGTIME&&");
 				signingTimeString = signingTimeString.Replace("\n", "");
 				signingTimeString = signingTimeString.Trim();
-				string yearString = signingTimeString.Substring(signingTimeString.Length - 5);
+				string yearString = signingTimeString.Substring(signingTimeString.Length - 4);
 				yearString = yearString.Substring(0, 4);
 
 				string monthString = signingTimeString.Substring(4, 3);
