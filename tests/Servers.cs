@@ -52,11 +52,12 @@ namespace SelreLia.Tests
 
         private void Add(StoreName storeName, string name)
         {
+            X509Certificate2 certificate = Certificate(name);
             X509Store store = new X509Store(storeName, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
-            store.Add(Certificate(name));
+            store.Add(certificate);
             store.Close();
-            added.Add(Tuple.Create(storeName, Certificate(name)));
+            added.Add(Tuple.Create(storeName, certificate));
         }
 
         public void Dispose()
