@@ -37,6 +37,7 @@ namespace SelreLia.Tests
         {
             Assert.True(signature.ImportFromLDAP("ldap://127.0.0.1:" + servers.LdapPort + "/cn=Test User,o=Deutsche Telekom AG,c=DE", ref message, ref file, ref file2));
             Assert.Equal(servers.Certificate("user").RawData, File.ReadAllBytes(file));
+            Assert.True(signature.ImportFromLDAP("ldap://127.0.0.1:" + servers.LdapPort + "/cn=Test User,o=Deutsche Telekom AG,c=DE?userCertificate", ref message, ref file, ref file2), message);
         }
 
         [Fact]

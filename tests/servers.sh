@@ -17,7 +17,7 @@ openssl x509 -in root.pem -outform der -out root.cer
 # serials new each run: Mono's stores take certificates with the same issuer and serial for one
 s=$(printf '%X' $((RANDOM % 0xF000 + 0x1000)))
 cert sub sub root 0x${s}10 "/CN=Test Sub CA" basicConstraints=critical,CA:true keyUsage=keyCertSign,cRLSign
-cert user user sub 0x${s}11 "/CN=Test User" basicConstraints=CA:false
+cert user user sub 0x${s}11 "/CN=Test User/O=Meier & Sohn" basicConstraints=CA:false
 cert respsub resp sub 0x${s}12 "/CN=Test OCSP Sub" extendedKeyUsage=OCSPSigning
 cert resproot resp root 0x${s}13 "/CN=Test OCSP Root" extendedKeyUsage=OCSPSigning
 cat root.pem sub.pem > cas.pem

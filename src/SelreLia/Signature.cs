@@ -171,7 +171,7 @@ namespace SelreLia
                 {
                     for (int k = 0; k < cs.Count; k++)
                     {
-                        TElX509Certificate cert = cs.get_Certificates(k + 1);
+                        TElX509Certificate cert = cs.get_Certificates(k);
                         if (SBUtils.__Global.CompareMD160(cert.GetHashSHA1(), fingerPrintHash))
                         {
                             idx = k;
@@ -496,7 +496,7 @@ namespace SelreLia
 
                 this.addProperty("&&OCSP_DATE&&", DateTime.Now.ToString());
                 // Owner
-                this.addProperty("&&SIGOWNER&&", x509Certificate2.GetName());
+                this.addProperty("&&SIGOWNER&&", WebUtility.HtmlEncode(x509Certificate2.GetName()));
                 this.addProperty("&&SIGCLASS&&", "qualifizierte Signatur mit Anbieterakkreditierung");
 
                 this.addProperty("&&SIGTYPE&&", "Benutzer");
@@ -539,12 +539,12 @@ namespace SelreLia
                 Org.BouncyCastle.X509.X509Certificate certPrevious = null;
                 int index = 1;
 
-                X509ChainElement chainElement = ch.ChainElements[0];
-                this.addProperty("&&ISSUER_NAME&&", chainElement.Certificate.GetName());
+                X509ChainElement chainElement = ch.ChainElements[Math.Min(1, ch.ChainElements.Count - 1)];
+                this.addProperty("&&ISSUER_NAME&&", WebUtility.HtmlEncode(chainElement.Certificate.GetName()));
                 this.addProperty("&&ISSUER_SERIAL&&", chainElement.Certificate.GetSerialNumberString());
                 this.addProperty("&&ISSUER_VALID_FROM&&", chainElement.Certificate.NotBefore.ToString());
                 this.addProperty("&&ISSUER_VALID_TO&&", chainElement.Certificate.NotAfter.ToString());
-                this.addProperty("&&ISSUER_ISSUER_NAME&&", chainElement.Certificate.IssuerName.Name);
+                this.addProperty("&&ISSUER_ISSUER_NAME&&", WebUtility.HtmlEncode(chainElement.Certificate.IssuerName.Name));
 
                 if (ch.ChainElements.Count <= 2)
                 {
@@ -561,12 +561,12 @@ namespace SelreLia
                 foreach (X509ChainElement chainElementNext in ch.ChainElements)
                 {
 
-                    this.addProperty(string.Format("&&C{0}_CERTNAME&&", index), chainElementNext.Certificate.GetName());
+                    this.addProperty(string.Format("&&C{0}_CERTNAME&&", index), WebUtility.HtmlEncode(chainElementNext.Certificate.GetName()));
                     this.addProperty(string.Format("&&C{0}_CERTSERNUM&&", index), chainElementNext.Certificate.GetSerialNumberString());
                     this.addProperty(string.Format("&&C{0}_CERT_VALID_FROM&&", index), chainElementNext.Certificate.NotBefore.ToString());
                     this.addProperty(string.Format("&&C{0}_CERT_VALID_TO&&", index), chainElementNext.Certificate.NotAfter.ToString());
                     this.addProperty(string.Format("&&C{0}_VALID_DATE&&", index), System.DateTime.Now.ToString());
-                    this.addProperty(string.Format("&&C{0}_ISSUER_NAME&&", index), chainElementNext.Certificate.IssuerName.Name);
+                    this.addProperty(string.Format("&&C{0}_ISSUER_NAME&&", index), WebUtility.HtmlEncode(chainElementNext.Certificate.IssuerName.Name));
 
                     strMessage += string.Format("Zertifikatskettenelement-> Name der Herausgebers: {0}\n", chainElementNext.Certificate.Issuer);
                     strMessage += string.Format("Zertifikatskettenelement-> Gültig bis: {0}\n", chainElementNext.Certificate.NotAfter);
@@ -599,6 +599,16 @@ namespace SelreLia
                 this.addProperty("&&SIG_OCSP&&", "OCSP Verifizierung erfolgreich");
                 COLOR_OCSP_STATUS = "green";
 
+                // die Sperrprüfung erfolgt oben per OCSP
+                foreach (X509ChainStatus chainStatus in ch.ChainStatus)
+                {
+                    if ((chainStatus.Status & ~(X509ChainStatusFlags.RevocationStatusUnknown | X509ChainStatusFlags.OfflineRevocation)) != 0)
+                    {
+                        errorMessage = string.Format("Zertifikatskette ungültig: {0}", chainStatus.StatusInformation);
+                        strMessage += errorMessage + "\n";
+                        return false;
+                    }
+                }
                 return true; //"Chain validation OK";
 
             }
@@ -619,10 +629,10 @@ namespace SelreLia
                 {
                     IFormatProvider iFp = new CultureInfo("en-US", true);
                     DateTime dtCheck = DateTime.Now;
-                    string[] sSplit = strCertTime.Split(new char[] { ' ', '\n' });
-                    string strSpecTime = string.Format("{0} {1} {2} {3}", sSplit[0], sSplit[1], sSplit[3], sSplit[5]);
+                    string[] sSplit = strCertTime.Split(new char[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    string strSpecTime = string.Format("{0} {1} {2} {3}", sSplit[0], sSplit[1], sSplit[2], sSplit[4]);
 
-                    dtCheck = DateTime.Parse(strSpecTime);
+                    dtCheck = DateTime.Parse(strSpecTime, iFp);
 
                     if ((dateTim < dtCheck) && (dtCheck < dateTime_2))
                     { bPeriod = true; }
@@ -630,7 +640,7 @@ namespace SelreLia
                 }
                 catch (Exception)
                 {
-                    bPeriod = true;
+                    bPeriod = false;
                 }
 
             }
@@ -675,6 +685,7 @@ namespace SelreLia
                     certParser = new X509CertificateParser();
 
                     bCertificate = certParser.ReadCertificate(fsIn1);
+                    fsIn1.Close();
                 }
             }
 
@@ -839,7 +850,7 @@ namespace SelreLia
                 LDAPURL = LDAPURL.Substring(iPos + 1);
 
                 // ldap://directory.s-trust.de/cn=STRUSTQualifiedSubCA2007-001 PNSER00001000,ou=DE,o=Bundesnetzagentur,c=DE?caCertificate
-                iPos = LDAPURL.IndexOf("??");
+                iPos = LDAPURL.IndexOf("?");
                 if (-1 != iPos)
                 {
                     LDAPURL = LDAPURL.Substring(0, iPos);

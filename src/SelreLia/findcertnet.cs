@@ -111,7 +111,7 @@ namespace SelreLia
 
                 FileStream fs = new FileStream(strTextFile, FileMode.Open, FileAccess.Read);
                 BinaryReader br = new BinaryReader(fs);
-                byte[] textToSign = br.ReadBytes(20000);
+                byte[] textToSign = br.ReadBytes((int)fs.Length);
 				sign.addProperty("&&DOCLENGTH&&", textToSign.GetLength(0).ToString());
 				sign.addProperty("&&SIGALG&&", "SHA1");
 
@@ -376,6 +376,11 @@ namespace SelreLia
 					if (it != -1)
 					{
 						strAussteller = strAussteller.Substring(it + 3);
+						it = strAussteller.IndexOf(",");
+						if (it != -1)
+						{
+							strAussteller = strAussteller.Substring(0, it);
+						}
 					}
 					strAlgorithm = cert.GetKeyAlgorithm();
 					strValidFrom = cert.GetEffectiveDateString();
@@ -547,7 +552,7 @@ namespace SelreLia
 
 
 				sign.addProperty("&&SIGCLASS&&", "qualifizierte Signatur mit Anbieterakkreditierung");
-				sign.addProperty("&&SIGOWNER&&", cert.GetName());
+				sign.addProperty("&&SIGOWNER&&", System.Net.WebUtility.HtmlEncode(cert.GetName()));
 
 
 				byte[] v_hashBytes_sha1;
@@ -555,7 +560,7 @@ namespace SelreLia
 				byte[] textToSign;
 				FileStream fs = new FileStream(strTextFile, FileMode.Open, FileAccess.Read);
 				BinaryReader br = new BinaryReader(fs);
-				textToSign = br.ReadBytes(20000);
+				textToSign = br.ReadBytes((int)fs.Length);
 				br.Close();
 				fs.Close();
 
@@ -639,7 +644,7 @@ namespace SelreLia
 
 				string monthString = signingTimeString.Substring(4, 3);
 				bool isSHAPossible = false;
-				if (monthString == "Jan" || monthString == "Feb" || monthString == "Mar" || monthString == "Apr" || monthString == "Mai" || monthString == "Jun")
+				if (monthString == "Jan" || monthString == "Feb" || monthString == "Mar" || monthString == "Apr" || monthString == "May" || monthString == "Jun")
 				{
 					isSHAPossible = true;
 				}
