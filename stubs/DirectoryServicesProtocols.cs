@@ -104,7 +104,7 @@ namespace System.DirectoryServices.Protocols
         {
             string[] hostAndPort = server.Split(':');
             Novell.Directory.Ldap.LdapConnection connection = new Novell.Directory.Ldap.LdapConnection();
-            connection.Connect(hostAndPort[0], hostAndPort.Length > 1 ? int.Parse(hostAndPort[1]) : 389);
+            connection.Connect(hostAndPort[0], hostAndPort.Length > 1 ? int.Parse(hostAndPort[1]) : Novell.Directory.Ldap.LdapConnection.DEFAULT_PORT);
             try
             {
                 SearchResponse response = new SearchResponse();

@@ -116,21 +116,18 @@ namespace SelreLia
             FindCertnet certnet = new FindCertnet();
             strMessage = "";
             addProperty("&&SIGDATE&&", DateTime.Now.ToString());
-            int iResult = certnet.verifySignatureBouncyCastle(strSignatureFile, strFingerPrint, strTextFile, out bValidCertificate, ref strMessage, this);
-            return iResult;
+            return certnet.verifySignatureBouncyCastle(strSignatureFile, strFingerPrint, strTextFile, out bValidCertificate, ref strMessage, this);
         }
 
         public int GetCertificateInfo(string strFingerPrint, out string strOwner, out string strAussteller, out string strAlgorithm, out string strValidFrom, out string ValidTo)
         {
             FindCertnet certnet = new FindCertnet();
-            int iResult = certnet.GetCertificateInfo(strFingerPrint, out strOwner, out strAussteller, out strAlgorithm, out strValidFrom, out ValidTo);
-            return iResult;
+            return certnet.GetCertificateInfo(strFingerPrint, out strOwner, out strAussteller, out strAlgorithm, out strValidFrom, out ValidTo);
         }
         public int ShowCertificate(string strFingerPrint)
         {
             FindCertnet certnet = new FindCertnet();
-            int iResult = certnet.ShowCertificate(strFingerPrint);
-            return iResult;
+            return certnet.ShowCertificate(strFingerPrint);
 
         }
 

@@ -76,11 +76,11 @@ namespace SelreLia
 					oStore.Open(CAPICOM.CAPICOM_STORE_LOCATION.CAPICOM_CURRENT_USER_STORE, "MY", CAPICOM.CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_EXISTING_ONLY);
 				}
 				
-				oCerts = (CAPICOM.Certificates)oStore.Certificates;
+				oCerts = oStore.Certificates;
 
 				EventLog.WriteEntry(source, "Search for certificate from fingerprint");
 				strMessage += "Suche für Zertifikate die dem Fingerprint entsprechen\n";
-				oCerts = (CAPICOM.Certificates)oCerts.Find(CAPICOM.CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_SHA1_HASH, strFingerPrint, false);
+				oCerts = oCerts.Find(CAPICOM.CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_SHA1_HASH, strFingerPrint, false);
 				
 				EventLog.WriteEntry(source, String.Format("{0} Zertifikate gefunden.", oCerts.Count));
 				
@@ -345,9 +345,9 @@ namespace SelreLia
 				CAPICOM.CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_EXISTING_ONLY);
 
 			// Get CertificateCollection
-			oCerts = (CAPICOM.Certificates)oStore.Certificates;
+			oCerts = oStore.Certificates;
 
-			oCerts = (CAPICOM.Certificates)oCerts.Find(CAPICOM.CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_SHA1_HASH, strFingerPrint, false);
+			oCerts = oCerts.Find(CAPICOM.CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_SHA1_HASH, strFingerPrint, false);
 
 
 
@@ -416,8 +416,8 @@ namespace SelreLia
 				CAPICOM.CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_EXISTING_ONLY);
 
 			// Get CertificateCollection
-			oCerts = (CAPICOM.Certificates)oStore.Certificates;
-			oCerts = (CAPICOM.Certificates)oCerts.Find(CAPICOM.CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_SHA1_HASH, strFingerPrint, false);
+			oCerts = oStore.Certificates;
+			oCerts = oCerts.Find(CAPICOM.CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_SHA1_HASH, strFingerPrint, false);
 
 			if (oCerts.Count > 0)
 			{
@@ -441,8 +441,8 @@ namespace SelreLia
 				CAPICOM.CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_EXISTING_ONLY);
 
 			// Get CertificateCollection
-			oCerts = (CAPICOM.Certificates)oStore.Certificates;
-			oCerts = (CAPICOM.Certificates)oCerts.Find(
+			oCerts = oStore.Certificates;
+			oCerts = oCerts.Find(
 				CAPICOM.CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_SHA1_HASH, strFingerPrint, false);
 
 			if (oCerts.Count > 0)
@@ -516,11 +516,11 @@ namespace SelreLia
 					oStore.Open(CAPICOM.CAPICOM_STORE_LOCATION.CAPICOM_CURRENT_USER_STORE, "MY", CAPICOM.CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_EXISTING_ONLY);
 				}
 
-				oCerts = (CAPICOM.Certificates)oStore.Certificates;
+				oCerts = oStore.Certificates;
 
 				EventLog.WriteEntry(source, "Search for certificate from fingerprint");
 				strMessage += "Suche für Zertifikate die dem Fingerprint entsprechen\n";
-				oCerts = (CAPICOM.Certificates)oCerts.Find(CAPICOM.CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_SHA1_HASH, strFingerPrint, false);
+				oCerts = oCerts.Find(CAPICOM.CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_SHA1_HASH, strFingerPrint, false);
 
 				EventLog.WriteEntry(source, String.Format("{0} Zertifikate gefunden.", oCerts.Count));
 
@@ -640,7 +640,6 @@ namespace SelreLia
 				signingTimeString = signingTimeString.Replace("\n", "");
 				signingTimeString = signingTimeString.Trim();
 				string yearString = signingTimeString.Substring(signingTimeString.Length - 4);
-				yearString = yearString.Substring(0, 4);
 
 				string monthString = signingTimeString.Substring(4, 3);
 				bool isSHAPossible = false;
