@@ -425,24 +425,24 @@ namespace SelreLia
                 string filter = "(objectClass=*)";
                 string[] attributesToReturn = null;
                 SearchRequest request = new SearchRequest(tDN, filter, SearchScope.Base, attributesToReturn);
-                SearchResponse response1 = (SearchResponse)connection.SendRequest(request);
-                if (response1.Entries.Count == 0)
+                SearchResponse response = (SearchResponse)connection.SendRequest(request);
+                if (response.Entries.Count == 0)
                 {
                     message = "No issuer certificate found!";
                     return false;
                 }
-                SearchResultEntry entry = response1.Entries[0];
+                SearchResultEntry entry = response.Entries[0];
 
-                DirectoryAttribute daComputerPortal = entry.Attributes["cACertificate;binary"];
+                DirectoryAttribute certificateAttribute = entry.Attributes["cACertificate;binary"];
 
-                if (null == daComputerPortal)
+                if (null == certificateAttribute)
                 {
                     message = "LDAP entry found. However, no issuer certificate stored on the entry!";
                     return false;                    
                 }
 
                 byte[] bCertificateBytes = null;
-                foreach (byte[] certificate in daComputerPortal)
+                foreach (byte[] certificate in certificateAttribute)
                 {
                     bCertificateBytes = certificate;
                 }
@@ -570,10 +570,10 @@ namespace SelreLia
                     strMessage += string.Format("Zertifikatskettenelement->Anzahl Erweiterungen: {0}", chainElementNext.Certificate.Extensions.Count);
                     strMessage += "\n";
 
-                    Org.BouncyCastle.X509.X509Certificate bounceCert = LoadBouncyFromX509Certificate(chainElementNext.Certificate);
+                    Org.BouncyCastle.X509.X509Certificate bouncyCert = LoadBouncyFromX509Certificate(chainElementNext.Certificate);
                     if (null != certPrevious)
                     {
-                        bool ocspResult = VerifyOCSPEx(OCSPURL, certPrevious, bounceCert, ref errorMessage, ref certStatus, ref RevocationReason, ref RevocationTime);
+                        bool ocspResult = VerifyOCSPEx(OCSPURL, certPrevious, bouncyCert, ref errorMessage, ref certStatus, ref RevocationReason, ref RevocationTime);
                         if (ocspResult)
                         {
                             this.addProperty(string.Format("&&C{0}_OCSP_RESULT&&", index - 1), "OCSP Verifizierung erfolgreich");
@@ -588,7 +588,7 @@ namespace SelreLia
                             return false;
                         }
                     }
-                    certPrevious = bounceCert;
+                    certPrevious = bouncyCert;
                     index++;
 
 
@@ -617,7 +617,7 @@ namespace SelreLia
             }
         }
 
-        private bool checkPeriod(DateTime dateTim, DateTime dateTime_2, string strCertTime)
+        private bool checkPeriod(DateTime notBefore, DateTime notAfter, string strCertTime)
         {
             bool bPeriod = false;
             if (!String.IsNullOrEmpty(strCertTime))
@@ -631,7 +631,7 @@ namespace SelreLia
 
                     dtCheck = DateTime.Parse(strSpecTime, iFp);
 
-                    if ((dateTim < dtCheck) && (dtCheck < dateTime_2))
+                    if ((notBefore < dtCheck) && (dtCheck < notAfter))
                     { bPeriod = true; }
 
                 }
@@ -694,16 +694,16 @@ namespace SelreLia
             X509Store storeCertificate = new X509Store(StoreName.AddressBook, StoreLocation.CurrentUser);
             
             storeCertificate.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection tmgResult = storeCertificate.Certificates.Find(X509FindType.FindByThumbprint, strCertificate, false);
+            X509Certificate2Collection foundCertificates = storeCertificate.Certificates.Find(X509FindType.FindByThumbprint, strCertificate, false);
 
           
-            if (0 == tmgResult.Count)
+            if (0 == foundCertificates.Count)
             {
                 storeCertificate.Close();
                 return null;
             }
             storeCertificate.Close();
-            return tmgResult[0];
+            return foundCertificates[0];
         }
 
         public bool VerifyIssuerCertificate(string OCSPURL, string strCertificateAsString, ref string errorMessage, ref int CertStatus, ref string RevocationReason, ref string RevocationTime)
@@ -789,10 +789,10 @@ namespace SelreLia
 		    try
 		    {
                 string tempFileName = System.IO.Path.GetTempFileName();
-                string strParts = URL.Substring(URL.Length - 4);
-                tempFileName = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(tempFileName) + strParts);
-			    WebClient tmgDownload = new WebClient();
-			    tmgDownload.DownloadFile(URL, tempFileName);
+                string strExtension = URL.Substring(URL.Length - 4);
+                tempFileName = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(tempFileName) + strExtension);
+			    WebClient webClient = new WebClient();
+			    webClient.DownloadFile(URL, tempFileName);
 
                 certificateFile = tempFileName;
 
@@ -806,9 +806,9 @@ namespace SelreLia
                 }
                 return false;
 		    } 
-            catch (Exception tmgEx)
+            catch (Exception ex)
 		    {
-                errorMessage = tmgEx.Message;
+                errorMessage = ex.Message;
                 return false;
 		    }
 
@@ -860,24 +860,24 @@ namespace SelreLia
 			    string filter = "(objectClass=*)";
 			    string[] attributesToReturn = null;
                 SearchRequest searchRequest = new SearchRequest(LDAPURL, filter, SearchScope.Base, attributesToReturn);
-			    SearchResponse response1 = (SearchResponse) oLdapConnection.SendRequest(searchRequest);
-			    if (response1.Entries.Count == 0)
+			    SearchResponse response = (SearchResponse) oLdapConnection.SendRequest(searchRequest);
+			    if (response.Entries.Count == 0)
 			    {
                     errorMessage = "No certificate found!";
                     return false;
 			    }
-			    SearchResultEntry entry = response1.Entries[0];
+			    SearchResultEntry entry = response.Entries[0];
 
-			    DirectoryAttribute daComputerPortal = entry.Attributes["userCertificate;binary"];
+			    DirectoryAttribute certificateAttribute = entry.Attributes["userCertificate;binary"];
 
-			    if (null == daComputerPortal)
+			    if (null == certificateAttribute)
 			    {
                     errorMessage = "LDAP entry found. However, no certificate stored on the entry!";
                     return false;
 			    }
 
                 byte[] bCertificate = null;
-                foreach (byte[] certificate in daComputerPortal)
+                foreach (byte[] certificate in certificateAttribute)
 				{
                     bCertificate = certificate;
 				}
@@ -896,20 +896,20 @@ namespace SelreLia
 
                     certificateFile = tempFileName;
 
-                    if (response1.Entries.Count > 1)
+                    if (response.Entries.Count > 1)
                     {
-                        entry = response1.Entries[1];
+                        entry = response.Entries[1];
 
-                        daComputerPortal = entry.Attributes["userCertificate;binary"];
+                        certificateAttribute = entry.Attributes["userCertificate;binary"];
 
-                        if (null == daComputerPortal)
+                        if (null == certificateAttribute)
                         {
                             errorMessage = "LDAP entry found. However, no certificate stored on the entry!";
                             return false;
                         }
 
                         bCertificate = null;
-                        foreach (byte[] certificate in daComputerPortal)
+                        foreach (byte[] certificate in certificateAttribute)
 				        {
                             bCertificate = certificate;
 				        }

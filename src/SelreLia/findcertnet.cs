@@ -269,8 +269,8 @@ namespace SelreLia
                 Console.WriteLine("  bversion  {0}", pubkeyheaders.bVersion);
                 Console.WriteLine("  reserved  {0}", pubkeyheaders.reserved);
                 Console.WriteLine("  aiKeyAlg  0x{0:x8}", pubkeyheaders.aiKeyAlg);
-                string BPWmagic = (new ASCIIEncoding()).GetString(BitConverter.GetBytes(pubkeyheaders.magic));
-                Console.WriteLine("  magic     0x{0:x8}     '{1}'", pubkeyheaders.magic, BPWmagic);
+                string magicText = (new ASCIIEncoding()).GetString(BitConverter.GetBytes(pubkeyheaders.magic));
+                Console.WriteLine("  magic     0x{0:x8}     '{1}'", pubkeyheaders.magic, magicText);
                 Console.WriteLine("  bitlen    {0}", pubkeyheaders.bitlen);
                 Console.WriteLine("  pubexp    {0}", pubkeyheaders.pubexp);
                 Console.WriteLine(" --------------------------------");
@@ -555,7 +555,7 @@ namespace SelreLia
 				sign.addProperty("&&SIGOWNER&&", System.Net.WebUtility.HtmlEncode(cert.GetName()));
 
 
-				byte[] v_hashBytes_sha1;
+				byte[] hashBytes;
 				byte[] signature;
 				byte[] textToSign;
 				FileStream fs = new FileStream(strTextFile, FileMode.Open, FileAccess.Read);
@@ -565,26 +565,26 @@ namespace SelreLia
 				fs.Close();
 
 				SHA1Managed SHA1 = new SHA1Managed();
-				v_hashBytes_sha1 = SHA1.ComputeHash(textToSign, 0, textToSign.Length);
+				hashBytes = SHA1.ComputeHash(textToSign, 0, textToSign.Length);
 				sign.addProperty("&&DOCLENGTH&&", textToSign.GetLength(0).ToString());
 				sign.addProperty("&&SIGALG&&", "SHA1");
 
-				strMessage += String.Format("SHA1 Hash der Daten:{0}\n", getStringFromByteArray(v_hashBytes_sha1));
+				strMessage += String.Format("SHA1 Hash der Daten:{0}\n", getStringFromByteArray(hashBytes));
 
 				SHA256Managed SHA256 = new SHA256Managed();
-				byte[] v_hashBytes_sha256 = SHA256.ComputeHash(textToSign, 0, textToSign.Length);
-				strMessage += String.Format("SHA256 Hash der Daten:{0}\n", getStringFromByteArray(v_hashBytes_sha256));
+				byte[] hashBytes256 = SHA256.ComputeHash(textToSign, 0, textToSign.Length);
+				strMessage += String.Format("SHA256 Hash der Daten:{0}\n", getStringFromByteArray(hashBytes256));
 
 
 
 				fs = new FileStream(Path.Combine(System.IO.Path.GetTempPath(), "hashSHA1.bin"), FileMode.Create, FileAccess.Write);
 				BinaryWriter bw = new BinaryWriter(fs);
-				bw.Write(v_hashBytes_sha1);
+				bw.Write(hashBytes);
 				fs.Close();
 
 				fs = new FileStream(Path.Combine(System.IO.Path.GetTempPath(), "hashSHA256.bin"), FileMode.Create, FileAccess.Write);
 				bw = new BinaryWriter(fs);
-				bw.Write(v_hashBytes_sha256);
+				bw.Write(hashBytes256);
 				fs.Close();
 
 				MD5 md5 = new MD5CryptoServiceProvider();
@@ -626,13 +626,13 @@ namespace SelreLia
 				X509Certificate2 certToCheck = Signature.LoadFromFingerPrint(strFingerPrint);
 				Org.BouncyCastle.X509.X509Certificate bouncyCert = Signature.LoadBouncyFromX509Certificate(certToCheck);
 
-				ISigner sigvSHA1;
+				ISigner signer;
 
 
-				sigvSHA1 = SignerUtilities.GetSigner("SHA1WithRSAEncryption");
+				signer = SignerUtilities.GetSigner("SHA1WithRSAEncryption");
 
-				sigvSHA1.Init(false, bouncyCert.GetPublicKey());
-				sigvSHA1.BlockUpdate(textToSign, 0, textToSign.Length);
+				signer.Init(false, bouncyCert.GetPublicKey());
+				signer.BlockUpdate(textToSign, 0, textToSign.Length);
 
 
 				//Get signing time
@@ -651,7 +651,7 @@ namespace SelreLia
 
 				int year = int.Parse(yearString);
 
-				if (sigvSHA1.VerifySignature(signature))
+				if (signer.VerifySignature(signature))
 				{
 					if (year > 2008 || (year == 2008 && isSHAPossible == false))
 					{
@@ -672,11 +672,11 @@ namespace SelreLia
 				strMessage += String.Format("Überprüfen der Signatur mit SHA256\n");
 				sign.addProperty("&&SIGALG&&", "SHA256");
 
-				sigvSHA1 = SignerUtilities.GetSigner("SHA256WithRSAEncryption");
-				sigvSHA1.Init(false, bouncyCert.GetPublicKey());
-				sigvSHA1.BlockUpdate(textToSign, 0, textToSign.Length);
+				signer = SignerUtilities.GetSigner("SHA256WithRSAEncryption");
+				signer.Init(false, bouncyCert.GetPublicKey());
+				signer.BlockUpdate(textToSign, 0, textToSign.Length);
 
-				if (sigvSHA1.VerifySignature(signature))
+				if (signer.VerifySignature(signature))
 				{
 					sign.addProperty("&&HASHOK&&", "Die Signatur ist gültig");
 					strMessage += String.Format("Die Signatur ist gültig\n");
